@@ -230,7 +230,7 @@ namespace MarketRevisor.Launcher
             _missedChecks = 0;
             _logger.Info("Agent готов. PID " + status.Pid + ", порт " + status.Port + ".");
             bool shouldOpenBrowser = openBrowser
-                || Interlocked.Exchange(ref _pendingOpen, 0) == 1;
+                | Interlocked.Exchange(ref _pendingOpen, 0) == 1;
             if (shouldOpenBrowser) OpenBrowser(status.Port);
         }
 
