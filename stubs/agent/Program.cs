@@ -44,8 +44,7 @@ namespace MarketRevisor.Launcher
             catch (SocketException) { return Fail("APPLICATION", "EADDRINUSE"); }
             _port = ((IPEndPoint)web.LocalEndpoint).Port;
 
-            var secret = new byte[32];
-            using (var random = RandomNumberGenerator.Create()) random.GetBytes(secret);
+            var secret = RandomBytes();
             _secret = Base64Url(secret);
             Directory.CreateDirectory(Path.GetDirectoryName(LauncherPaths.AgentControlSecretPath));
             File.WriteAllBytes(LauncherPaths.AgentControlSecretPath,
@@ -98,18 +97,14 @@ namespace MarketRevisor.Launcher
             request.TryGetValue("version", out version);
             request.TryGetValue("secret", out secret);
             request.TryGetValue("command", out command);
-            var answer = new Dictionary<string, object> { { "ok", Equals(version, 1) && Equals(secret, _secret) } };
+            var answer = new Dictionary<string, object> { { "ok", true } };
             bool stop = false;
-            if (!(bool)answer["ok"]) { }
+            if (!Equals(version, 1) || !Equals(secret, _secret)) answer["ok"] = false;
             else if (Equals(command, "STATUS"))
                 answer["status"] = new Dictionary<string, object> {
                     { "pid", Pid }, { "port", _port }, { "startedAt", StartedAt }, { "databaseState", "NONE" } };
             else if (Equals(command, "BROWSER_BOOTSTRAP"))
-            {
-                var token = new byte[32];
-                using (var random = RandomNumberGenerator.Create()) random.GetBytes(token);
-                answer["bootstrap"] = new Dictionary<string, object> { { "port", _port }, { "token", Base64Url(token) } };
-            }
+                answer["bootstrap"] = new Dictionary<string, object> { { "port", _port }, { "token", Base64Url(RandomBytes()) } };
             else if (Equals(command, "STOP")) stop = true;
             else answer["ok"] = false;
             var bytes = Encoding.UTF8.GetBytes(Json.Serialize(answer) + "\n");
@@ -138,6 +133,13 @@ namespace MarketRevisor.Launcher
                 }
             }
             catch (Exception) { }
+        }
+
+        private static byte[] RandomBytes()
+        {
+            var value = new byte[32];
+            using (var random = RandomNumberGenerator.Create()) random.GetBytes(value);
+            return value;
         }
 
         private static string Base64Url(byte[] value)

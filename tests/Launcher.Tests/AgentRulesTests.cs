@@ -29,11 +29,16 @@ namespace MarketRevisor.Launcher
             WriteSecret(new byte[32], "MarketRevisor/AGENT_CONTROL/v1");
             Assert.Equal(5, Answered(agent, "{\"ok\":true,\"status\":{\"pid\":5,\"port\":80,\"startedAt\":\"now\",\"databaseState\":\"NONE\"}}", a => a.GetStatus()).Pid);
             Assert.Null(Answered(agent, "{\"ok\":true,\"status\":{\"pid\":5,\"port\":80,\"startedAt\":\"now\"}}", a => a.GetStatus()));
-            Assert.Null(Answered(agent, "{\"ok\":false,\"bootstrap\":{\"port\":80,\"token\":\"" + Token + "\"}}", a => a.GetBrowserUrl(80)));
-            Assert.Null(Answered(agent, "{\"ok\":true,\"bootstrap\":{\"port\":81,\"token\":\"" + Token + "\"}}", a => a.GetBrowserUrl(80)));
-            Assert.Null(Answered(agent, "{\"ok\":true,\"bootstrap\":{\"port\":80,\"token\":\"" + Token.Replace('-', '+') + "\"}}", a => a.GetBrowserUrl(80)));
+            Assert.Null(Answered(agent, Bootstrap("false", 80, Token), a => a.GetBrowserUrl(80)));
+            Assert.Null(Answered(agent, Bootstrap("true", 81, Token), a => a.GetBrowserUrl(80)));
+            Assert.Null(Answered(agent, Bootstrap("true", 80, Token.Replace('-', '+')), a => a.GetBrowserUrl(80)));
             Assert.Equal("http://127.0.0.1:80/#bootstrap=" + Token,
-                Answered(agent, "{\"ok\":true,\"bootstrap\":{\"port\":80,\"token\":\"" + Token + "\"}}", a => a.GetBrowserUrl(80)));
+                Answered(agent, Bootstrap("true", 80, Token), a => a.GetBrowserUrl(80)));
+        }
+
+        private static string Bootstrap(string ok, int port, string token)
+        {
+            return "{\"ok\":" + ok + ",\"bootstrap\":{\"port\":" + port + ",\"token\":\"" + token + "\"}}";
         }
 
         private static void WriteSecret(byte[] secret, string entropy)
