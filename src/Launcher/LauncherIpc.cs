@@ -26,7 +26,7 @@ namespace MarketRevisor.Launcher
             new Thread(Listen) { IsBackground = true, Name = "LauncherIpc" }.Start();
         }
 
-        // Sends one command line and returns the answer line; null when no launcher answers.
+        // Sends one command line and returns the answer line; null when no launcher of this user answers.
         // A null command only checks that a launcher listens.
         internal static string Send(string command)
         {
@@ -35,6 +35,7 @@ namespace MarketRevisor.Launcher
                 using (var stream = new NamedPipeClientStream(".", LauncherPaths.LauncherPipeName, PipeDirection.InOut))
                 {
                     stream.Connect(ConnectTimeoutMs);
+                    if (!PipePeerIdentity.IsCurrentUser(stream)) return null;
                     if (command == null) return String.Empty;
                     var writer = new StreamWriter(stream, Utf8);
                     writer.WriteLine(command);

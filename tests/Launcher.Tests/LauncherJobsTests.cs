@@ -61,6 +61,16 @@ namespace MarketRevisor.Launcher
                 LauncherRun.WaitForLog(LauncherRun.BrowserFailed, 2);
                 Assert.Equal(1, LauncherRun.Count("Launcher запущен."));
             }
+            // Another account serving this user's launcher pipe gets no command.
+            var socket = "/tmp/CoreFxPipe_" + LauncherPaths.LauncherPipeName;
+            File.Delete(socket);
+            using (var foreign = Process.Start(new ProcessStartInfo("setpriv", "--reuid=65534 --regid=65534 --clear-groups perl -MIO::Socket::UNIX -e "
+                + "\"$s=IO::Socket::UNIX->new(Local=>shift,Listen=>1);while($c=$s->accept){<$c>;print $c qq(OK\\n)}\" " + socket) { UseShellExecute = false }))
+            {
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(socket), 10000));
+                Assert.Null(LauncherIpc.Send("OPEN"));
+                foreign.Kill();
+            }
         }
 
         [Fact]
