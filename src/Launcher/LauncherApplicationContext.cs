@@ -310,7 +310,7 @@ namespace MarketRevisor.Launcher
         {
             if (_shuttingDown) return;
             _shuttingDown = true;
-            _monitor.Change(-1, -1);
+            _monitor.Change(Timeout.Infinite, Timeout.Infinite);
             _logger.Info(sessionEnding ? "Windows завершает пользовательский сеанс." : "Запрошено завершение Launcher.");
             try
             {
