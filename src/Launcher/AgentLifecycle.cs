@@ -151,7 +151,7 @@ namespace MarketRevisor.Launcher
                     if (!task.Wait(IoTimeoutMs)) return null;
                     int read = task.Result;
                     if (read == 0) break;
-                    if (one[0] == 10) return Encoding.UTF8.GetString(output.ToArray());
+                    if (one[0] == '\n') return Encoding.UTF8.GetString(output.ToArray());
                     output.WriteByte(one[0]);
                 }
                 return null;
@@ -243,8 +243,8 @@ namespace MarketRevisor.Launcher
                 {
                     _stderrClosed.Task.Wait(500);
                     var message = "Agent завершился до READY. ExitCode=" + _process.ExitCode + ".";
-                    var staleMarker = Interlocked.CompareExchange(ref _failureMarker, null, null);
-                    if (staleMarker != null) message += " " + staleMarker;
+                    var marker = Interlocked.CompareExchange(ref _failureMarker, null, null);
+                    if (marker != null) message += " " + marker;
                     _logError(message);
                     throw new InvalidOperationException("Agent завершился до готовности (код " + _process.ExitCode + "). Подробности записаны в agent.log и launcher.log.");
                 }
