@@ -20,7 +20,7 @@ namespace MarketRevisor.Launcher
         public LauncherJobsTests() { LauncherRun.Reset(); }
 
         [Fact]
-        public void Job1_StartRunsAgentAndOpensItsPage()
+        public void StartRunsAgentAndOpensItsPage()
         {
             using (new LauncherRun(""))
             {
@@ -37,7 +37,7 @@ namespace MarketRevisor.Launcher
         }
 
         [Fact]
-        public void Job2_BackgroundStartRunsAgentWithoutBrowser()
+        public void BackgroundStartRunsAgentWithoutBrowser()
         {
             using (new LauncherRun("--background"))
             {
@@ -48,7 +48,7 @@ namespace MarketRevisor.Launcher
         }
 
         [Fact]
-        public void Job3_SecondStartHandsOpenToRunningLauncher()
+        public void SecondStartHandsOpenToRunningLauncher()
         {
             using (new LauncherRun(""))
             {
@@ -74,7 +74,7 @@ namespace MarketRevisor.Launcher
         }
 
         [Fact]
-        public void Job4_RestartAgentStartsNewAgentWithoutOpenLeftOver()
+        public void RestartAgentStartsNewAgentWithoutOpenLeftOver()
         {
             using (new LauncherRun("--background"))
             {
@@ -92,7 +92,7 @@ namespace MarketRevisor.Launcher
         }
 
         [Fact]
-        public void Job5_ShutdownStopsAgentAndLauncher()
+        public void ShutdownStopsAgentAndLauncher()
         {
             using (var run = new LauncherRun("--background"))
             {
@@ -106,7 +106,7 @@ namespace MarketRevisor.Launcher
         }
 
         [Fact]
-        public void Job6_SelectBackupFolderAnswersPathOrCancelled()
+        public void SelectBackupFolderAnswersPathOrCancelled()
         {
             using (new LauncherRun("--background"))
             {
@@ -130,7 +130,7 @@ namespace MarketRevisor.Launcher
         }
 
         [Fact]
-        public void Job7_CrashesAreRestartedThenBlockedUntilOpen()
+        public void CrashesAreRestartedThenBlockedUntilOpen()
         {
             using (new LauncherRun("--background"))
             {
@@ -149,7 +149,7 @@ namespace MarketRevisor.Launcher
         }
 
         [Fact]
-        public void Job8_FailedStartLogsAgentMarkerAndShowsError()
+        public void FailedStartLogsAgentMarkerAndShowsError()
         {
             var taken = new TcpListener(IPAddress.Loopback, 0);
             taken.Start();
@@ -172,7 +172,7 @@ namespace MarketRevisor.Launcher
         }
 
         [Fact]
-        public void Job9_SessionEndStopsAgent()
+        public void SessionEndStopsAgent()
         {
             var context = new LauncherApplicationContext(false);
             try
@@ -192,7 +192,7 @@ namespace MarketRevisor.Launcher
         }
 
         [Fact]
-        public void Job10_FailedBackgroundStartIsLoggedAndRecorded()
+        public void FailedBackgroundStartIsLoggedAndRecorded()
         {
             var bare = Path.Combine(Path.GetTempPath(), "ixtelio-bare-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(bare);
